@@ -354,7 +354,7 @@ public partial class MainWindow : Window
 
         try
         {
-            await ApiClient.DownloadFileAsync(url, dataFile, progress);
+            await ApiClient.DownloadFileAsync(url, dataFile, progress, CancellationToken.None);
             _jobStatus.Text = "Data saved to \"training-data\" in your job folder.";
             _progressBar.Visibility = Visibility.Collapsed;
             _prepareBtn.Content = "Download again";
