@@ -55,29 +55,22 @@ public sealed class UpdateService
         {
             try
             {
-                Directory.CreateDirectory(_folder);
-                var path = InstallerPath(info);
-                await ApiClient.DownloadFileAsync(info.DownloadUrl, path, null, CancellationToken.None, info.Size);
-                if (await Task.Run(() => Hash(path)) == info.Sha256)
+                _staged = new StagedUpdate
                 {
-                    _staged = new StagedUpdate
-                    {
-                        Version = info.Version,
-                        InstallerPath = path,
-                        Sha256 = info.Sha256!,
-                        DownloadUrl = info.DownloadUrl,
-                        Attempts = earlier?.Attempts ?? 0
-                    };
-                    Save(_staged);
-                    StagedUpdate = info;
-                    UpdateStaged?.Invoke(this, info);
-                    return;
-                }
-                File.Delete(path);
+                    Version = info.Version,
+                    InstallerPath = await DownloadInstallerAsync(info, null),
+                    Sha256 = info.Sha256!,
+                    DownloadUrl = info.DownloadUrl,
+                    Attempts = earlier?.Attempts ?? 0
+                };
+                Save(_staged);
+                StagedUpdate = info;
+                UpdateStaged?.Invoke(this, info);
+                return;
             }
             catch
             {
-                // An update is an offer, never a gate: a failed download is offered by hand.
+                // An update is an offer, never a gate: a failed or damaged download is offered by hand.
             }
         }
 
@@ -135,11 +128,7 @@ public sealed class UpdateService
     public async Task RunInteractiveInstallAsync(IProgress<double> progress)
     {
         var info = ManualUpdate ?? StagedUpdate ?? throw new ApiException(0, "No update is available.");
-        Directory.CreateDirectory(_folder);
-        var path = InstallerPath(info);
-        await ApiClient.DownloadFileAsync(info.DownloadUrl, path, progress, CancellationToken.None, info.Size);
-        if (info.Sha256 is not null && await Task.Run(() => Hash(path)) != info.Sha256)
-            throw new ApiException(0, "The downloaded installer is damaged. Please try again later.");
+        var path = await DownloadInstallerAsync(info, progress);
 
         Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
         _installerStarted = true;
@@ -161,6 +150,23 @@ public sealed class UpdateService
         {
             return false;
         }
+    }
+
+    /// <summary>
+    /// Downloads the installer into the per-user folder, capped at the manifest's size, and checks
+    /// it against the manifest's SHA-256 where it gave one. Throws on failure.
+    /// </summary>
+    private async Task<string> DownloadInstallerAsync(UpdateInfo info, IProgress<double>? progress)
+    {
+        Directory.CreateDirectory(_folder);
+        var path = InstallerPath(info);
+        await ApiClient.DownloadFileAsync(info.DownloadUrl, path, progress, CancellationToken.None, info.Size);
+        if (info.Sha256 is not null && await Task.Run(() => Hash(path)) != info.Sha256)
+        {
+            File.Delete(path);
+            throw new ApiException(0, "The downloaded installer is damaged. Please try again later.");
+        }
+        return path;
     }
 
     private string InstallerPath(UpdateInfo info) => Path.Combine(_folder, $"BountyTrainerSetup-{info.Version}.exe");
