@@ -12,6 +12,8 @@ public partial class MainWindow : Window
     private readonly ApiClient _api;
     private PoolDetail? _pool;
     private string? _jobFolder;
+    /// <summary>The folder last chosen for a job, offered first the next time.</summary>
+    private string? _lastFolder;
     private System.Windows.Controls.ProgressBar? _progressBar;
     private System.Windows.Controls.TextBlock? _jobStatus;
     private System.Windows.Controls.Button? _prepareBtn;
@@ -142,11 +144,14 @@ public partial class MainWindow : Window
 
         try
         {
-            _pool = await _api.GetPoolAsync(summary.Id);
+            var pool = await _api.GetPoolAsync(summary.Id);
+            if (PoolList.SelectedItem != summary) return; // a later click owns the detail now
+            _pool = pool;
             RenderDetail(_pool);
         }
         catch (Exception ex)
         {
+            if (PoolList.SelectedItem != summary) return;
             DetailPanel.Children.Clear();
             DetailPanel.Children.Add(new System.Windows.Controls.TextBlock { Text = ex.Message, Foreground = Brush("Danger") });
         }
@@ -327,8 +332,9 @@ public partial class MainWindow : Window
         if (_pool?.DatasetUrl is not { } url) return;
 
         var dlg = new OpenFolderDialog { Title = "Choose where to save this job" };
-        if (dlg.FolderName is { Length: > 0 } lastFolder) dlg.InitialDirectory = lastFolder;
+        if (_lastFolder is { Length: > 0 } lastFolder) dlg.InitialDirectory = lastFolder;
         if (dlg.ShowDialog(this) != true) return;
+        _lastFolder = dlg.FolderName;
 
         var folder = Path.Combine(dlg.FolderName, "bountytrainer-job-" + _pool.Id[..Math.Min(8, _pool.Id.Length)]);
         try { Directory.CreateDirectory(folder); }
@@ -340,34 +346,42 @@ public partial class MainWindow : Window
         _jobFolder = folder;
         var dataFile = Path.Combine(folder, "training-data");
 
-        _prepareBtn!.IsEnabled = false;
-        _progressBar!.Visibility = Visibility.Visible;
-        _progressBar.IsIndeterminate = true;
-        _jobStatus!.Visibility = Visibility.Visible;
-        _jobStatus.Text = "Downloading the training data… (this can take a while)";
+        // This pool's controls: choosing another pool while the download runs renders new ones into the fields.
+        var prepareBtn = _prepareBtn!;
+        var progressBar = _progressBar!;
+        var jobStatus = _jobStatus!;
+        var openBtn = _openBtn!;
+        var runBtn = _runBtn;
+
+        prepareBtn.IsEnabled = false;
+        progressBar.Visibility = Visibility.Visible;
+        progressBar.IsIndeterminate = true;
+        jobStatus.Visibility = Visibility.Visible;
+        jobStatus.ClearValue(System.Windows.Controls.TextBlock.ForegroundProperty); // a failed try left it red
+        jobStatus.Text = "Downloading the training data… (this can take a while)";
 
         var progress = new Progress<double>(v =>
         {
-            _progressBar.IsIndeterminate = false;
-            _progressBar.Value = v;
+            progressBar.IsIndeterminate = false;
+            progressBar.Value = v;
         });
 
         try
         {
             await ApiClient.DownloadFileAsync(url, dataFile, progress, CancellationToken.None);
-            _jobStatus.Text = "Data saved to \"training-data\" in your job folder.";
-            _progressBar.Visibility = Visibility.Collapsed;
-            _prepareBtn.Content = "Download again";
-            _prepareBtn.IsEnabled = true;
-            _openBtn!.Visibility = Visibility.Visible;
-            if (_runBtn != null) _runBtn.IsEnabled = true;
+            jobStatus.Text = "Data saved to \"training-data\" in your job folder.";
+            progressBar.Visibility = Visibility.Collapsed;
+            prepareBtn.Content = "Download again";
+            prepareBtn.IsEnabled = true;
+            openBtn.Visibility = Visibility.Visible;
+            if (runBtn != null) runBtn.IsEnabled = true;
         }
         catch (Exception ex)
         {
-            _progressBar.Visibility = Visibility.Collapsed;
-            _prepareBtn.IsEnabled = true;
-            _jobStatus.Foreground = Brush("Danger");
-            _jobStatus.Text = "Download failed: " + ex.Message;
+            progressBar.Visibility = Visibility.Collapsed;
+            prepareBtn.IsEnabled = true;
+            jobStatus.Foreground = Brush("Danger");
+            jobStatus.Text = "Download failed: " + ex.Message;
         }
     }
 
