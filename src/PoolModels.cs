@@ -1,9 +1,4 @@
 using System.Globalization;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Text.Json;
 
 namespace BountyTrainer.Client;
 

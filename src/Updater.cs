@@ -1,9 +1,6 @@
 using System.Net.Http;
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
-using BountyTrainer.Client;
 
 namespace BountyTrainer.Client;
 
