@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Text;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
@@ -125,7 +126,7 @@ public sealed class ApiClient
                 {
                     // Entries without a string id are skipped; a malformed base64url id throws and
                     // aborts the sign-in.
-                    allow.Add(Base64Url.Decode(idEl.GetString()!));
+                    allow.Add(Base64Url.DecodeFromChars(idEl.GetString()!));
                 }
             }
         }

@@ -1,15 +1,8 @@
+using System.Buffers.Text;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 
 namespace BountyTrainer.Client;
-
-/// <summary>The unpadded URL-safe base64 that WebAuthn and the server use for binary values.</summary>
-public static class Base64Url
-{
-    public static byte[] Decode(string value) => System.Buffers.Text.Base64Url.DecodeFromChars(value);
-
-    public static string Encode(byte[] bytes) => System.Buffers.Text.Base64Url.EncodeToString(bytes);
-}
 
 /// <summary>The assertion as the server's verify endpoint reads it; every binary value is base64url.</summary>
 public sealed record SecurityKeyAssertion(string Id, string RawId, string Type, SecurityKeyAssertionResponse Response);
@@ -182,12 +175,12 @@ public static class WebAuthn
             }
 
             var a = Marshal.PtrToStructure<Assertion>(result);
-            var id = Base64Url.Encode(Bytes(a.Credential.Id, a.Credential.IdSize));
+            var id = Base64Url.EncodeToString(Bytes(a.Credential.Id, a.Credential.IdSize));
             return new SecurityKeyAssertion(id, id, CredentialTypePublicKey, new SecurityKeyAssertionResponse(
-                Base64Url.Encode(Bytes(a.AuthenticatorData, a.AuthenticatorDataSize)),
-                Base64Url.Encode(clientDataJson),
-                Base64Url.Encode(Bytes(a.Signature, a.SignatureSize)),
-                a.UserIdSize == 0 ? null : Base64Url.Encode(Bytes(a.UserId, a.UserIdSize))));
+                Base64Url.EncodeToString(Bytes(a.AuthenticatorData, a.AuthenticatorDataSize)),
+                Base64Url.EncodeToString(clientDataJson),
+                Base64Url.EncodeToString(Bytes(a.Signature, a.SignatureSize)),
+                a.UserIdSize == 0 ? null : Base64Url.EncodeToString(Bytes(a.UserId, a.UserIdSize))));
         }
         finally
         {
