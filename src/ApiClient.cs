@@ -93,34 +93,34 @@ public sealed class ApiClient
         var optRes = await _http.PostAsync("/api/2fa/authenticate/options", null);
         await ThrowIfError(optRes);
 
-        string ct = await optRes.Content.ReadAsStringAsync();
+        string body = await optRes.Content.ReadAsStringAsync();
         // A missing "challenge" property throws from GetProperty, while a JSON null reaches the
         // explicit ApiException below.
-        using var doc = JsonDocument.Parse(ct);
+        using var doc = JsonDocument.Parse(body);
         var root = doc.RootElement;
 
         string challenge = root.GetProperty("challenge").GetString()
             ?? throw new ApiException(500, "Server did not return a challenge.");
         // The RP ID asserted by the authenticator — prefer the server's, fall back to our host.
-        string rpId = root.TryGetProperty("rpId", out var rpRoot) && rpRoot.ValueKind == JsonValueKind.String
-            ? rpRoot.GetString()!
+        string rpId = root.TryGetProperty("rpId", out var rpIdEl) && rpIdEl.ValueKind == JsonValueKind.String
+            ? rpIdEl.GetString()!
             : new Uri(BaseUrl).Host;
-        string uv = root.TryGetProperty("userVerification", out var uvRoot) && uvRoot.ValueKind == JsonValueKind.String
-            ? uvRoot.GetString()!
+        string uv = root.TryGetProperty("userVerification", out var uvEl) && uvEl.ValueKind == JsonValueKind.String
+            ? uvEl.GetString()!
             : "preferred";
         // Defaults follow WebAuthn conventions: "preferred" verification and a 60000 ms (one
         // minute) wait when the server omits them.
-        int timeoutMs = root.TryGetProperty("timeout", out var to) && to.ValueKind == JsonValueKind.Number
-            ? to.GetInt32()
+        int timeoutMs = root.TryGetProperty("timeout", out var timeoutEl) && timeoutEl.ValueKind == JsonValueKind.Number
+            ? timeoutEl.GetInt32()
             : 60000;
 
         // The keys the account is enrolled with.
         var allow = new List<byte[]>();
         // An absent or empty list passes no allowed credentials, which lets the authenticator
         // offer any key it holds for this RP ID.
-        if (root.TryGetProperty("allowCredentials", out var allowRoot) && allowRoot.ValueKind == JsonValueKind.Array)
+        if (root.TryGetProperty("allowCredentials", out var allowEl) && allowEl.ValueKind == JsonValueKind.Array)
         {
-            foreach (var item in allowRoot.EnumerateArray())
+            foreach (var item in allowEl.EnumerateArray())
             {
                 if (item.TryGetProperty("id", out var idEl) && idEl.ValueKind == JsonValueKind.String)
                 {
